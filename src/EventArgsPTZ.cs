@@ -1,0 +1,18 @@
+using System;
+
+namespace ImageProcessing
+{
+    /// <summary>
+    /// Carries a pan-tilt-zoom camera command. The code shown only ever sends 0, when tracking is
+    /// lost.
+    /// </summary>
+    public class EventArgsPTZ : EventArgs
+    {
+        private int commond = 0;
+        public int Commond { get { return commond; } private set { commond = value; } }
+        public EventArgsPTZ(int cmd)
+        {
+            this.Commond = cmd;
+        }
+    }
+}
