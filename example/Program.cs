@@ -13,7 +13,7 @@ namespace Example
     public static class Program
     {
         /// <summary>
-        /// Number of the frame being processed
+        /// Number of the frame being processed, as in its file name.
         /// </summary>
         private static int frameNumber = 0;
 
