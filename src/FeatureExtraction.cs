@@ -61,7 +61,7 @@ namespace ImageProcessing
                 {
                     // Only the first byte of each input pixel is read. For grey input this equals
                     // the grey level.
-                    int element = (y * imageOut.Width + x) * 3;
+                    int element = GetIndex(x, y, imageOut.Width);
                     byte pixelIn = pIn[element];
                     byte pixelOut = StableBackground[x, y];
                     // 判断当前帧输入像素点是否等于当前背景值
@@ -69,8 +69,8 @@ namespace ImageProcessing
                         StableBackground[x, y] = pixelIn;
                     else if (pixelIn != pixelOut)   //判断当前帧输入像素点与当前像素值是否不等
                     {
-                        //将背景值靠近当前像素点 (pixelIn - pixelOut + 14) / 15
-                        StableBackground[x, y] += (byte)((pixelIn - pixelOut + 14) / 15);
+                        //将背景值靠近当前像素点 (pixelIn - pixelOut ± 14) / 15, at least one level either way
+                        StableBackground[x, y] += (byte)((pixelIn - pixelOut + (pixelIn > pixelOut ? 14 : -14)) / 15);
                     }
                     // 设置输出图片
                     pOut[element + 2]
@@ -210,7 +210,7 @@ namespace ImageProcessing
             // 求差分图像
             for (int y = 0; y < imageOut.Height; y++)
                 for (int x = 0; x < imageOut.Width; x++)
-                    pOut[(y * imageOut.Width + x) * 3] = Math.Abs(StableBackground[x, y] - *(pIn + (y * imageOut.Width + x) * 3)) > 50 ? (byte)0xFF : (byte)0x00;
+                    pOut[GetIndex(x, y, imageOut.Width)] = Math.Abs(StableBackground[x, y] - *(pIn + GetIndex(x, y, imageOut.Width))) > 50 ? (byte)0xFF : (byte)0x00;
 
             // The difference image marks a pixel white only in its blue byte, when it differs from
             // the background by more than 50.
@@ -255,8 +255,8 @@ namespace ImageProcessing
                         // 向左方向寻找
                         for (int x_temp = rectangle.Left - 1; x_temp > 0; x_temp--)
                         {
-                            // The loop stops before column 0, so that column can never become the
-                            // left edge found here.
+                            // The loop stops before column 0, so the left edge found here, the
+                            // column after the first empty one, is never left of column 2.
                             bool isRectComplete = true;
                             for (int y_temp = rectangle.Top; y_temp < rectangle.Bottom; y_temp++)
                                 if (pOut[GetIndex(x_temp, y_temp, imageOut.Width)] == 255)
@@ -266,8 +266,8 @@ namespace ImageProcessing
                                 }
                             if (isRectComplete)
                             {
-                                rectangle.X = x_temp;
-                                rectangle.Width += rectangle.Left - x_temp;
+                                rectangle.Width += rectangle.Left - x_temp - 1;
+                                rectangle.X = x_temp + 1;
                                 break;
                             }
                         }
@@ -386,7 +386,7 @@ namespace ImageProcessing
                     inRect = true;
             }
             // 判断中断，跟踪点超时
-            if (!inRect)
+            if (startTrack && !inRect)
                 intersectNumber--;
             // 设置跟踪范围
             if (!startTrack)
@@ -457,14 +457,16 @@ namespace ImageProcessing
         /// <returns>特征值</returns>
         private static unsafe byte[] GetFeatureHistogram(Rectangle rect, byte* pBuffer, Size sizeBuffer, Point[] pointFeature)
         {
-            // One bin per grey level, counted over the fixed feature points. Each bin is a byte.
+            // One bin per grey level, counted over the fixed feature points. Each bin is a byte and
+            // stops at 255 rather than wrap.
             byte[] bytes = new byte[256];
             foreach (Point point in pointFeature)
             {
                 // The lookup reads the first byte of the pixel, which holds the grey level for
                 // grey input.
                 byte gray = pBuffer[GetIndex(rect.X + point.X, rect.Y + point.Y, sizeBuffer.Width)];
-                bytes[gray]++;
+                if (bytes[gray] < 255)
+                    bytes[gray]++;
             }
             return bytes;
         }
@@ -513,9 +515,10 @@ namespace ImageProcessing
         /// <returns>数组索引</returns>
         private static int GetIndex(int x, int y, int w)
         {
-            // This returns the offset of the blue byte in a packed 3-byte-per-pixel buffer. (2,1)
-            // at width 640 gives (640+2)*3 = 1926.
-            return (y * w + x) * 3;
+            // This returns the offset of the blue byte in a 3-byte-per-pixel buffer whose rows are
+            // padded to a multiple of 4 bytes, as LockBits lays them out. (2,1) at width 642 gives
+            // 1928+2*3 = 1934.
+            return y * ((w * 3 + 3) / 4 * 4) + x * 3;
         }
         #endregion
         #region 获取随机点集合
@@ -698,14 +701,20 @@ namespace ImageProcessing
                 BitmapData outputData = imageOut.LockBits(rectOut, ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
                 byte* pInput = (byte*)inputData.Scan0.ToPointer(), pOutput = (byte*)outputData.Scan0.ToPointer();
 
-                // With a null callback, both bitmaps are still locked and unlocked and only the
-                // elapsed time is returned.
-                if (imageProcess != null)
-                    imageProcess(pInput, pOutput, imageIn.Size, imageOut.Size);
-
-                // Unlocking happens in the reverse order of locking.
-                imageOut.UnlockBits(outputData);
-                imageIn.UnlockBits(inputData);
+                try
+                {
+                    // With a null callback, both bitmaps are still locked and unlocked and only the
+                    // elapsed time is returned.
+                    if (imageProcess != null)
+                        imageProcess(pInput, pOutput, imageIn.Size, imageOut.Size);
+                }
+                finally
+                {
+                    // Unlocking happens in the reverse order of locking, also when the callback
+                    // throws.
+                    imageOut.UnlockBits(outputData);
+                    imageIn.UnlockBits(inputData);
+                }
             }
             // 返回函数执行时间
             return sw.ElapsedMilliseconds;

@@ -66,7 +66,7 @@ namespace ImageProcessing
                         v = pU[indexUV];
                         u = pV[indexUV];
                         // 计算BGR中索引值
-                        indexY = indexY * 3;
+                        indexY = y_position * outputData.Stride + x_position * 3;
                         // 计算BGR中 Blue 值
                         rgb = (1.164383 * (y - 16)) + (2.01723 * (u - 128)) + 0;
                         // Clamping to 0..255 before the cast keeps out-of-range results from
@@ -128,7 +128,8 @@ namespace ImageProcessing
                         // 求取灰级图像管灰度值
                         byte gray = pY[indexY];
                         // 计算BGR中索引值
-                        pOutput[indexY * 3 + 2] = pOutput[indexY * 3 + 1] = pOutput[indexY * 3] = gray;
+                        indexY = y_position * outputData.Stride + x_position * 3;
+                        pOutput[indexY + 2] = pOutput[indexY + 1] = pOutput[indexY] = gray;
                     }
                 }
 
@@ -203,12 +204,11 @@ namespace ImageProcessing
                 {
                     for (int x_position = 0; x_position < imageWidth; x_position++)
                     {
-                        // 计算YUV YV12各通道索引值
-                        indexOutputY = y_position * imageWidth + x_position;
+                        // 计算BGR中索引值
+                        indexOutputY = y_position * outputData.Stride + x_position * 3;
                         // 求取灰级图像管灰度值
                         byte gray = bytesIn[x_position, y_position];
-                        // 计算BGR中索引值
-                        pOutput[indexOutputY * 3 + 2] = pOutput[indexOutputY * 3 + 1] = pOutput[indexOutputY * 3] = gray;
+                        pOutput[indexOutputY + 2] = pOutput[indexOutputY + 1] = pOutput[indexOutputY] = gray;
                     }
                 }
                 imageOut.UnlockBits(outputData);

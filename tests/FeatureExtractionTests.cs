@@ -109,9 +109,9 @@ namespace ImageProcessing.Tests
             // Up by (160 - 100 + 14) / 15 = 4.
             FeatureExtraction.StableStream(Frame(160, 4, 2), output);
             Assert.Equal(104, output.GetPixel(3, 1).G);
-            // Down by (40 - 104 + 14) / 15 = -3.
+            // Down by (40 - 104 - 14) / 15 = -5.
             FeatureExtraction.StableStream(Frame(40, 4, 2), output);
-            Assert.Equal(101, output.GetPixel(3, 1).B);
+            Assert.Equal(99, output.GetPixel(3, 1).B);
             FeatureExtraction.StableBackground = null;
         }
 
@@ -129,7 +129,10 @@ namespace ImageProcessing.Tests
         public void SubtractFollowsTheObjectAndSendsCommand0WhenItIsGone()
         {
             ResetTracker();
-            Bitmap output = null;
+            // Frames with nothing tracked do not count as misses of the next track.
+            Bitmap output = Frame(100);
+            for (int i = 0; i < 60; i++)
+                Subtract(output);
             for (int i = 0; i < 15; i++)
                 output = Subtract(ObjectFrame(100 + 3 * i, 100));
 
@@ -183,7 +186,8 @@ namespace ImageProcessing.Tests
                 Subtract(ObjectFrame(150, 100));
 
             Assert.Equal(new[] { 0 }, Commands);
-            Assert.InRange(frames, 40, 50);
+            // 50 misses, then lost at the next search.
+            Assert.Equal(51, frames);
         }
 
         [Fact]

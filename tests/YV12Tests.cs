@@ -12,9 +12,10 @@ namespace ImageProcessing.Tests
     public class YV12Tests
     {
         /// <summary>
-        /// Y plane of a 4x2 frame, a different level at every pixel.
+        /// Y plane of a 5x2 frame, a different level at every pixel. A 24bpp row of 5 pixels is
+        /// padded from 15 to 16 bytes.
         /// </summary>
-        private static readonly byte[] Levels = { 10, 20, 30, 40, 50, 60, 70, 80 };
+        private static readonly byte[] Levels = { 10, 20, 30, 40, 50, 60, 70, 80, 90, 100 };
 
         /// <summary>
         /// Hands a pinned copy of the frame to the call.
@@ -43,8 +44,8 @@ namespace ImageProcessing.Tests
         private static void AssertLevels(Bitmap image)
         {
             for (int y = 0; y < 2; y++)
-                for (int x = 0; x < 4; x++)
-                    AssertColour(image, x, y, Levels[y * 4 + x], Levels[y * 4 + x], Levels[y * 4 + x]);
+                for (int x = 0; x < 5; x++)
+                    AssertColour(image, x, y, Levels[y * 5 + x], Levels[y * 5 + x], Levels[y * 5 + x]);
         }
 
         [Fact]
@@ -73,12 +74,18 @@ namespace ImageProcessing.Tests
             // The last block takes V from the first chroma plane: red, not blue.
             AssertColour(image, 3, 3, 178, 0, 0);
             AssertColour(image, 2, 0, 0, 0, 0);
+
+            // A 2x2 frame, whose rows are padded from 6 to 8 bytes: white under black.
+            image = new Bitmap(2, 2, PixelFormat.Format24bppRgb);
+            Pinned(new byte[] { 16, 16, 235, 16, 128, 128 }, p => YV12.DecodeYV12ToRGB(p, image));
+            AssertColour(image, 0, 1, 255, 255, 255);
+            AssertColour(image, 1, 1, 0, 0, 0);
         }
 
         [Fact]
         public void DecodeYV12ToGreyCopiesTheYPlane()
         {
-            Bitmap image = new Bitmap(4, 2, PixelFormat.Format24bppRgb);
+            Bitmap image = new Bitmap(5, 2, PixelFormat.Format24bppRgb);
 
             Pinned(Levels, p => YV12.DecodeYV12ToGrey(p, image));
 
@@ -88,23 +95,23 @@ namespace ImageProcessing.Tests
         [Fact]
         public void DecodeYV12ToGreyBytesIndexesXThenY()
         {
-            byte[,] bytes = new byte[4, 2];
+            byte[,] bytes = new byte[5, 2];
 
             Pinned(Levels, p => YV12.DecodeYV12ToGreyBytes(p, bytes));
 
             for (int y = 0; y < 2; y++)
-                for (int x = 0; x < 4; x++)
-                    Assert.Equal(Levels[y * 4 + x], bytes[x, y]);
+                for (int x = 0; x < 5; x++)
+                    Assert.Equal(Levels[y * 5 + x], bytes[x, y]);
         }
 
         [Fact]
         public void GreyBytesToBitmapWritesGreyPixels()
         {
-            byte[,] bytes = new byte[4, 2];
+            byte[,] bytes = new byte[5, 2];
             for (int y = 0; y < 2; y++)
-                for (int x = 0; x < 4; x++)
-                    bytes[x, y] = Levels[y * 4 + x];
-            Bitmap image = new Bitmap(4, 2, PixelFormat.Format24bppRgb);
+                for (int x = 0; x < 5; x++)
+                    bytes[x, y] = Levels[y * 5 + x];
+            Bitmap image = new Bitmap(5, 2, PixelFormat.Format24bppRgb);
 
             YV12.GreyBytesToBitmap(bytes, image);
 
