@@ -31,10 +31,10 @@ namespace ImageProcessing
             int indexY = 0;
             int indexUV = 0;
             byte* pY = (byte*)pIn.ToPointer();
-            byte* pU = pY + countFrame;
+            byte* pV = pY + countFrame;
             // Each chroma plane is a quarter of the Y plane (half width, half height). For 640x480
             // the second chroma plane starts 307200/4 = 76800 bytes after the first.
-            byte* pV = pU + (countFrame >> 2);
+            byte* pU = pV + (countFrame >> 2);
 
             // 锁定位图像素点集合
             lock (imageOut)
@@ -61,10 +61,9 @@ namespace ImageProcessing
                         indexUV = (y_position / 2 * imageWidth / 2) + (x_position / 2);
                         // 获得YUV YV12中Y U V三值
                         y = pY[indexY];
-                        // The plane right after Y is read into v and the one after it into u. The
-                        // colour formulas below use them under these names.
-                        v = pU[indexUV];
-                        u = pV[indexUV];
+                        // The plane right after Y is V and the one after it is U.
+                        v = pV[indexUV];
+                        u = pU[indexUV];
                         // 计算BGR中索引值
                         indexY = y_position * outputData.Stride + x_position * 3;
                         // 计算BGR中 Blue 值
