@@ -224,13 +224,13 @@ namespace ImageProcessing
                         // down, left, right again and down again.
                         Rectangle rectangle = new Rectangle(x, y, 1, 1);
                         // 向右方向寻找
-                        for (int y_temp = rectangle.Right; y_temp < imageOut.Width; y_temp++)
+                        for (int x_temp = rectangle.Right; x_temp < imageOut.Width; x_temp++)
                         {
                             // The width becomes the run of white pixels on this row. If the run
                             // reaches the right edge, the width stays 1.
-                            if (pOut[GetIndex(y_temp, y, imageOut.Width)] != 255)
+                            if (pOut[GetIndex(x_temp, y, imageOut.Width)] != 255)
                             {
-                                rectangle.Width = y_temp - x;
+                                rectangle.Width = x_temp - x;
                                 break;
                             }
                         }
