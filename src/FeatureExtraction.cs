@@ -160,23 +160,23 @@ namespace ImageProcessing
                         similarRatios[i] = GetSimilarFeature(mouldFeature, feature);
                         similarTotal += similarRatios[i];
                     }
-                    Point locationMax1 = new Point();
+                    Point locationWeighted = new Point();
                     for (int i = 0; i < particles.Length; i++)
                     {
                         // Each term is divided separately and truncated. With particles at x=10
                         // and x=20 weighted 1 and 3 (total 4), the result is 10*1/4 + 20*3/4 = 2 +
                         // 15 = 17.
-                        locationMax1.X += particles[i].X * similarRatios[i] / similarTotal;
-                        locationMax1.Y += particles[i].Y * similarRatios[i] / similarTotal;
+                        locationWeighted.X += particles[i].X * similarRatios[i] / similarTotal;
+                        locationWeighted.Y += particles[i].Y * similarRatios[i] / similarTotal;
                     }
-                    similarFeature = GetFeatureHistogram(new Rectangle(locationMax1, rectTrack.Size), pIn, imageOut, pointFeatures);
+                    similarFeature = GetFeatureHistogram(new Rectangle(locationWeighted, rectTrack.Size), pIn, imageOut, pointFeatures);
                     similarFinal = GetSimilarFeature(mouldFeature, similarFeature);
 
 
                     /********************************************/
                     /*             替换PTZ追踪的条件，减少抖动    */
                     /********************************************/
-                    rectTrack.Location = similarRatio > similarFinal ? locationMax : locationMax1;
+                    rectTrack.Location = similarRatio > similarFinal ? locationMax : locationWeighted;
 
                     Rectangle rectAvailable = new Rectangle(new Point(), imageOut);
                     rectAvailable.Inflate(-SizePadding.Width, -SizePadding.Width);
