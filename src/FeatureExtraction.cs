@@ -75,7 +75,7 @@ namespace ImageProcessing
                     // 设置输出图片
                     pOut[element + 2]
                         = pOut[element + 1]
-                        = pOut[element] = (byte)Math.Min(Math.Max(StableBackground[x, y], (byte)0x00), (byte)0xFF);
+                        = pOut[element] = StableBackground[x, y];
                 }
         }
 
@@ -566,8 +566,6 @@ namespace ImageProcessing
         {
             double x1, x2;
             double w = 0.0;
-            double y1 = 0.0;
-            double y2 = 0.0;
 
             // Polar method: a pair in the unit disc is turned into two independent standard normal
             // values. w = 0 is rejected because log(0) is undefined.
@@ -581,11 +579,9 @@ namespace ImageProcessing
                 w = (x1 * x1) + (x2 * x2);
             } while ((w > 1.0) || (w == 0.0));
 
-            double w1 = System.Math.Sqrt((-2.0 * System.Math.Log(w)) / w);
-            y1 = w1 * x1;
-            y2 = w1 * x2;
+            double w1 = Math.Sqrt((-2.0 * Math.Log(w)) / w);
 
-            return new PointF(Convert.ToSingle(y1), Convert.ToSingle(y2));
+            return new PointF(Convert.ToSingle(w1 * x1), Convert.ToSingle(w1 * x2));
         }
         #endregion
 
@@ -697,7 +693,7 @@ namespace ImageProcessing
                 // through LockBits.
                 Rectangle rectIn = new Rectangle(0, 0, imageIn.Width, imageIn.Height);
                 Rectangle rectOut = new Rectangle(0, 0, imageOut.Width, imageOut.Height);
-                BitmapData inputData = imageIn.LockBits(rectIn, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                BitmapData inputData = imageIn.LockBits(rectIn, ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
                 BitmapData outputData = imageOut.LockBits(rectOut, ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
                 byte* pInput = (byte*)inputData.Scan0.ToPointer(), pOutput = (byte*)outputData.Scan0.ToPointer();
 
