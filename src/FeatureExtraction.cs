@@ -179,7 +179,7 @@ namespace ImageProcessing
                     rectTrack.Location = similarRatio > similarFinal ? locationMax : locationWeighted;
 
                     Rectangle rectAvailable = new Rectangle(new Point(), imageOut);
-                    rectAvailable.Inflate(-SizePadding.Width, -SizePadding.Width);
+                    rectAvailable.Inflate(-SizePadding.Width, -SizePadding.Height);
                     // Tracking ends in three cases: the box leaves the area 50 px in from every
                     // edge, the best score drops below 51200 (about 78% of 65280), or the miss
                     // countdown reaches zero.
@@ -373,7 +373,7 @@ namespace ImageProcessing
             foreach (Rectangle rect in listRectangles)
             {
                 // 判断矩形轮廓是否过于靠近图像边缘
-                if (rect.Left < 50 || rect.Top < 50 || imageOut.Width - rect.Right < 50 || imageOut.Height - rect.Bottom < 50)
+                if (rect.Left < SizePadding.Width || rect.Top < SizePadding.Height || imageOut.Width - rect.Right < SizePadding.Width || imageOut.Height - rect.Bottom < SizePadding.Height)
                     continue;
 
                 // 判断矩形是否更大
