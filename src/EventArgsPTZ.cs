@@ -3,7 +3,7 @@ using System;
 namespace ImageProcessing
 {
     /// <summary>
-    /// Carries a pan-tilt-zoom camera command. The code shown only ever sends 0, when tracking is
+    /// Carries a pan-tilt-zoom camera command. This library only ever sends 0, when tracking is
     /// lost.
     /// </summary>
     public class EventArgsPTZ : EventArgs
