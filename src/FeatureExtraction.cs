@@ -210,7 +210,10 @@ namespace ImageProcessing
             // 求差分图像
             for (int y = 0; y < imageOut.Height; y++)
                 for (int x = 0; x < imageOut.Width; x++)
-                    pOut[GetIndex(x, y, imageOut.Width)] = Math.Abs(StableBackground[x, y] - *(pIn + GetIndex(x, y, imageOut.Width))) > 50 ? (byte)0xFF : (byte)0x00;
+                {
+                    int element = GetIndex(x, y, imageOut.Width);
+                    pOut[element] = Math.Abs(StableBackground[x, y] - *(pIn + element)) > 50 ? (byte)0xFF : (byte)0x00;
+                }
 
             // The difference image marks a pixel white only in its blue byte, when it differs from
             // the background by more than 50.
